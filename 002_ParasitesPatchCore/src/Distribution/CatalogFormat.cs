@@ -10,8 +10,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 namespace Parasites.PatchCore.Distribution;
-public sealed record NewsInfo(string Id, DateTimeOffset PublishedAt, Dictionary<string,string> Title, Dictionary<string,string> Body, string? Url);
-public sealed record ReleaseCatalog(int Schema, string Kind, string Product, long Revision, DateTimeOffset GeneratedAt, DateTimeOffset ExpiresAt, ReleaseInfo[] Releases, NewsInfo[] News, AppearanceInfo Appearance);
 public sealed record ManifestEnvelope(string Algorithm, string KeyId, string Payload, string Signature);
 public static class CatalogFormat
 {
