@@ -5,6 +5,7 @@
  * nothing, so an estimate or an existing folder is only read until a write happens.
  */
 using System.Security.Cryptography;
+using Parasites.PatchCore.Distribution;
 
 namespace Parasites.PatchCore.Installation;
 

@@ -40,7 +40,8 @@ internal static class SaveDataMigration
             var target = SafePaths.Resolve(targetRoot, relative);
             if (File.Exists(target))
             {
-                if (!(await File.ReadAllBytesAsync(target, ct)).AsSpan().SequenceEqual(await File.ReadAllBytesAsync(path, ct))) conflict ??= relative;
+                var existing = await File.ReadAllBytesAsync(target, ct); var incoming = await File.ReadAllBytesAsync(path, ct);
+                if (!existing.AsSpan().SequenceEqual(incoming)) conflict ??= relative;
                 continue;
             }
             var staged = SafePaths.Resolve(scratch, relative);
