@@ -77,6 +77,38 @@ public sealed class AccountCoordinator : IDisposable
         finally { gate.Release(); }
     }
 
+    /// <summary>
+    /// Runs a download-service call with the current access token, rotating the session first when
+    /// it is near expiry and once more when the service answers invalid_session or refresh_required.
+    /// Without a usable session the call is refused with DownloadNotAuthorizedException.
+    /// </summary>
+    public async Task<T> AuthorizedAsync<T>(Func<string, CancellationToken, Task<T>> call, CancellationToken ct)
+    {
+        var token = await AccessTokenAsync(false, ct);
+        try { return await call(token, ct); }
+        catch (AccountException ex) when (ex.Code is "invalid_session" or "refresh_required")
+        { return await call(await AccessTokenAsync(true, ct), ct); }
+    }
+    async Task<string> AccessTokenAsync(bool rotate, CancellationToken ct)
+    {
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
+        await gate.WaitAsync(linked.Token).ConfigureAwait(false);
+        try
+        {
+            if (!configured || session is null || CanCheckExpiry && session.ExpiresAt <= time.GetUtcNow())
+                throw new Parasites.PatchCore.Installation.DownloadNotAuthorizedException();
+            if (rotate || session.RefreshAttemptId is not null
+                || (CanCheckExpiry && session.AccessExpiresAt <= time.GetUtcNow() + TimeSpan.FromSeconds(30)))
+            {
+                try { await Rotate(linked.Token); }
+                catch (AccountException ex) when (ex.Code is "invalid_session" or "reauth_required")
+                { throw new Parasites.PatchCore.Installation.DownloadNotAuthorizedException(); }
+            }
+            return session!.AccessToken;
+        }
+        finally { gate.Release(); }
+    }
+
     public Task LoginAsync() => Run(async ct =>
     {
         // Drop any live session AND its local file before the browser opens, so an
