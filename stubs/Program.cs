@@ -24,7 +24,6 @@ string One(string name, string fallback) => options[name].LastOrDefault() ?? fal
 var data = Path.GetFullPath(One("data", ".stub-data")); var port = int.Parse(One("port", "5443")); var user = One("user", "test-user");
 var origin = $"https://localhost:{port}/";
 var publisher = new Publisher(data);
-if (Directory.Exists(publisher.Repository)) Directory.Delete(publisher.Repository, true);
 var started = DateTimeOffset.UtcNow.AddSeconds(-1);
 var releases = new List<PublishedRelease>();
 foreach (var game in options["game"]) releases.Add(await publisher.PublishAsync(game, releases.Count + 1, started));

@@ -52,6 +52,11 @@ public sealed class Publisher
         }
         var launch = files.FirstOrDefault(f => f.Path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))?.Path;
         var manifest = new ReleaseManifest(1, ReleaseManifest.DocumentKind, "the-parasites", id, $"1.{sequence - 1}.0", "stable", sequence, launch, [.. files]);
+        // A release published before with the same files keeps its signed manifest, so its fingerprint stays the same across restarts.
+        var folderOut = Path.Combine(Repository, "releases", id); var earlier = Path.Combine(folderOut, "manifest.signed.json");
+        if (File.Exists(earlier) && JsonSerializer.Serialize(VerifiedRelease.Verify(File.ReadAllBytes(earlier), Trust(ReleaseKey, "stub-release")).Manifest, ManifestJson.Options) == JsonSerializer.Serialize(manifest, ManifestJson.Options))
+            return new PublishedRelease(Info(VerifiedRelease.Verify(File.ReadAllBytes(earlier), Trust(ReleaseKey, "stub-release"))), File.ReadAllBytes(earlier), File.ReadAllBytes(Path.Combine(folderOut, "delivery.signed.json")));
+        ReleaseInfo Info(VerifiedRelease release) => new(id, manifest.Version, "stable", sequence, release.Fingerprint, files.Sum(f => f.Length), publishedAt, new() { ["en-US"] = $"Version {manifest.Version}." });
         var envelope = VerifiedRelease.Sign(manifest, "stub-release", ReleaseKey); var release = VerifiedRelease.Verify(envelope, Trust(ReleaseKey, "stub-release"));
         // Blocks are stored raw in packs of at most 32 MiB.
         var packs = new List<DeliveryPack>(); var delivery = new List<DeliveryBlock>(); var pack = new MemoryStream();
@@ -68,10 +73,9 @@ public sealed class Publisher
         }
         await Flush();
         var index = DeliveryFormat.Sign(new DeliveryIndexDocument(1, DeliveryIndexDocument.DocumentKind, id, release.Fingerprint, [.. packs], [.. delivery]), "stub-release", ReleaseKey);
-        var folderOut = Path.Combine(Repository, "releases", id); Directory.CreateDirectory(folderOut);
+        Directory.CreateDirectory(folderOut);
         ReleaseRepository.WriteAtomic(Path.Combine(folderOut, "manifest.signed.json"), envelope); ReleaseRepository.WriteAtomic(Path.Combine(folderOut, "delivery.signed.json"), index);
-        var info = new ReleaseInfo(id, manifest.Version, "stable", sequence, release.Fingerprint, files.Sum(f => f.Length), publishedAt, new() { ["en-US"] = $"Version {manifest.Version}." });
-        return new PublishedRelease(info, envelope, index);
+        return new PublishedRelease(Info(release), envelope, index);
     }
 
     /// <summary>Signs a launcher build folder as package number sequence; its files go under app/ with the apphost named THE_PARASITES_Launcher.exe.</summary>

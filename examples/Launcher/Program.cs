@@ -31,7 +31,7 @@ var downloads = new ReleaseDownloadClient(origin, http, account, releaseKeys, me
 var engine = new InstallEngine(new InstallationStore(games), releaseKeys, new ProcessGameActivity(), new VolumeDiskSpace());
 var status = new ServiceStatusClient(origin, http); var supporters = new SupportersClient(origin, http);
 await account.InitializeAsync();
-Console.WriteLine($"Launcher {typeof(AccountCoordinator).Assembly.GetName().Version} ready: {account.Snapshot.State}");
+Console.WriteLine($"Launcher in {AppContext.BaseDirectory} ready: {account.Snapshot.State}");
 
 if (args.Length > 0) return await Run(args) ? 0 : 1;
 while (Console.ReadLine() is { } line)
@@ -75,18 +75,19 @@ async Task<bool> Run(string[] words)
                 var item = (catalog.Cached ?? await catalog.RefreshAsync()).Catalog.News.Single(n => n.Id == id);
                 var post = await catalog.ReadLinkedPostAsync(item.Url!, default); Console.WriteLine($"{post.Title}\n{post.Body}"); break;
             case ["channels"]: var access = await downloads.GetChannelAccessAsync(); Console.WriteLine($"Beta: {access.Beta}, privileged: {access.Privileged}"); break;
-            case ["install" or "update", var id]: await Install(await downloads.GetReleaseAsync((catalog.Cached ?? await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), null); break;
-            case ["import", var id, var folder]: await Install(await downloads.GetReleaseAsync((catalog.Cached ?? await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), Path.GetFullPath(folder)); break;
+            case ["install" or "update", var id]: await Install(await downloads.GetReleaseAsync((await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), null); break;
+            case ["import", var id, var folder]: await Install(await downloads.GetReleaseAsync((await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), Path.GetFullPath(folder)); break;
             case ["repair"]: await Install(engine.InstalledRelease(), null); break;
             case ["resume"]:
                 var pending = engine.Store.Journals().Single(j => InstallationStore.IsPending(j.State)).TransactionId;
                 await Finish(pending, engine.PendingRelease(pending)); break;
+            case ["cancel"]: engine.Cancel(engine.Store.Journals().Single(j => InstallationStore.IsPending(j.State)).TransactionId); Console.WriteLine("Pending installation cancelled."); break;
             case ["verify"]: var check = await engine.VerifyCurrentAsync(); Console.WriteLine($"Checked {check.CheckedBytes} bytes; damaged: {string.Join(", ", check.DamagedFiles)}"); break;
             case ["installed"]: Console.WriteLine($"{engine.Store.Current?.ReleaseId ?? "nothing"} at {engine.Store.LaunchPath()}"); break;
             case ["cleanup", var retention]: Maintain(engine.CreateMaintenance().PlanCleanup(Enum.Parse<VersionRetention>(retention, true))); break;
             case ["uninstall", var saves]: Maintain(engine.CreateMaintenance().PlanUninstall(Enum.Parse<SaveRemovalPolicy>(saves, true))); break;
             case ["trim-cache", var limit]: var trim = engine.TrimCache(long.Parse(limit)); Console.WriteLine($"Cache: removed {trim.RemovedBlocks} blocks, {trim.RemainingBytes} bytes remain"); break;
-            default: Console.WriteLine("Commands: login, account, license [accept], logout, logout-all, status, supporters, catalog, news <id>, channels, install|update <release>, import <release> <folder>, repair, resume, verify, installed, cleanup previous|currentonly|all, uninstall preserve|local|localandshared, trim-cache <bytes>, quit"); return false;
+            default: Console.WriteLine("Commands: login, account, license [accept], logout, logout-all, status, supporters, catalog, news <id>, channels, install|update <release>, import <release> <folder>, repair, resume, cancel, verify, installed, cleanup previous|currentonly|all, uninstall preserve|local|localandshared, trim-cache <bytes>, quit"); return false;
         }
         return true;
     }
