@@ -23,7 +23,11 @@ public sealed class TestService : HttpMessageHandler
     public List<string> Calls { get; } = [];
     public Dictionary<string, byte[]> ReleaseTrust => Publisher.Trust(Publisher.ReleaseKey, "stub-release");
 
-    public TestService() => Publisher = new Publisher(Path.Combine(Folder, "data"));
+    public TestService()
+    {
+        Publisher = new Publisher(Path.Combine(Folder, "data"));
+        Routes["GET /v1/account"] = _ => Json(new { userId = "tester", entitlement = "eligible", refreshRequired = false, confirmedAt = DateTimeOffset.UtcNow });
+    }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
@@ -47,10 +51,9 @@ public sealed class TestService : HttpMessageHandler
         return folder;
     }
 
-    /// <summary>Serves the signed account session check and the release routes of every published release.</summary>
+    /// <summary>Serves the release routes of every published release.</summary>
     public void ServeReleases(params PublishedRelease[] releases)
     {
-        Routes["GET /v1/account"] = _ => Json(new { userId = "tester", entitlement = "eligible", refreshRequired = false, confirmedAt = DateTimeOffset.UtcNow });
         foreach (var release in releases)
         {
             var id = release.Info.Id;
