@@ -52,6 +52,26 @@ public sealed class InstallationTests
     }
 
     [Fact]
+    public async Task Update_carries_saves_over_and_a_release_shipping_saves_is_refused()
+    {
+        using var service = new TestService();
+        var first = await service.Publisher.PublishAsync(service.Game("1", ("Game.exe", "one")), 1, DateTimeOffset.UtcNow);
+        var second = await service.Publisher.PublishAsync(service.Game("2", ("Game.exe", "two")), 2, DateTimeOffset.UtcNow);
+        var shipsSaves = await service.Publisher.PublishAsync(service.Game("3", ("Game.exe", "three"), ("Saved/slot.sav", "theirs")), 3, DateTimeOffset.UtcNow);
+        service.ServeReleases(first, second, shipsSaves);
+        using var account = await service.SignedInAsync();
+        var downloads = service.Downloads(account);
+        var engine = service.Engine();
+        await InstallAsync(engine, downloads, await downloads.GetReleaseAsync(first.Info));
+        var save = Path.Combine(Path.GetDirectoryName(engine.Store.LaunchPath())!, "Saved", "slot.sav");
+        Directory.CreateDirectory(Path.GetDirectoryName(save)!); File.WriteAllText(save, "mine");
+
+        await InstallAsync(engine, downloads, await downloads.GetReleaseAsync(second.Info));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(Path.GetDirectoryName(engine.Store.LaunchPath())!, "Saved", "slot.sav")));
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await engine.BeginAsync(await downloads.GetReleaseAsync(shipsSaves.Info), downloads));
+    }
+
+    [Fact]
     public async Task Interrupted_install_resumes_from_its_journal()
     {
         using var service = new TestService();
