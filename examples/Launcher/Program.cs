@@ -50,6 +50,7 @@ async Task<bool> Run(string[] words)
         {
             case ["login"]: await account.LoginAsync(); Console.WriteLine($"Account: {account.Snapshot.State} {account.VerifiedUserId}"); break;
             case ["account"]: await account.CheckAsync(); Console.WriteLine($"Account: {account.Snapshot.State} {account.VerifiedUserId} {account.Snapshot.Tier?.Name}"); break;
+            case ["membership"]: await account.RefreshMembershipAsync(); Console.WriteLine($"Account: {account.Snapshot.State} {account.Snapshot.Membership?.Kind} {account.Snapshot.Membership?.Tier?.Name}"); break;
             case ["logout"]: await account.LogoutAsync(); Console.WriteLine($"Account: {account.Snapshot.State}"); break;
             case ["logout-all"]:
                 await account.AuthorizedAsync(async (token, ct) => { await api.LogoutAllAsync(token, ct); return true; }, default);
@@ -87,7 +88,7 @@ async Task<bool> Run(string[] words)
             case ["cleanup", var retention]: Maintain(engine.CreateMaintenance().PlanCleanup(Enum.Parse<VersionRetention>(retention, true))); break;
             case ["uninstall", var saves]: Maintain(engine.CreateMaintenance().PlanUninstall(Enum.Parse<SaveRemovalPolicy>(saves, true))); break;
             case ["trim-cache", var limit]: var trim = engine.TrimCache(long.Parse(limit)); Console.WriteLine($"Cache: removed {trim.RemovedBlocks} blocks, {trim.RemainingBytes} bytes remain"); break;
-            default: Console.WriteLine("Commands: login, account, license [accept], logout, logout-all, status, supporters, catalog, news <id>, channels, install|update <release>, import <release> <folder>, repair, resume, cancel, verify, installed, cleanup previous|currentonly|all, uninstall preserve|local|localandshared, trim-cache <bytes>, quit"); return false;
+            default: Console.WriteLine("Commands: login, account, membership, license [accept], logout, logout-all, status, supporters, catalog, news <id>, channels, install|update <release>, import <release> <folder>, repair, resume, cancel, verify, installed, cleanup previous|currentonly|all, uninstall preserve|local|localandshared, trim-cache <bytes>, quit"); return false;
         }
         return true;
     }

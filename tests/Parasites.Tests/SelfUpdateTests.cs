@@ -70,4 +70,26 @@ public sealed class SelfUpdateTests
         Assert.Equal((false, first.Id), (result!.Healthy, store.Active!.Id));
         Assert.Contains(first.Id, FakeLauncher.Started[^1]);
     }
+
+    [Fact]
+    public async Task Uninstall_removes_the_launcher_files_of_a_real_store_and_keeps_foreign_ones()
+    {
+        using var service = new TestService();
+        var trust = Parasites.Stubs.Publisher.Trust(service.Publisher.LauncherKey, "stub-launcher");
+        var root = Path.Combine(service.Folder, "launcher"); var profile = Path.Combine(service.Folder, "profile");
+        var store = new LauncherUpdateStore(root, trust, info => new FakeLauncher(info, true));
+        await store.ActivateStableSlotAsync(await store.StageAsync(Package(service, "one", 1)), default);
+        Assert.Throws<FileNotFoundException>(() => LauncherOwnedCleanup.Uninstall(root, profile, trust, false));
+
+        File.WriteAllText(Path.Combine(root, ".parasites-launcher-setup.ini"), "[Setup]\nProduct=the-parasites-launcher\n");
+        File.WriteAllText(Path.Combine(root, "notes.txt"), "mine");
+        Directory.CreateDirectory(profile); File.WriteAllText(Path.Combine(profile, "catalog.signed.json"), "{}");
+        var counted = LauncherOwnedCleanup.Uninstall(root, profile, trust, false, checkOnly: true);
+        Assert.True(Directory.Exists(Path.Combine(root, "slots")));
+        Assert.Equal(counted, LauncherOwnedCleanup.Uninstall(root, profile, trust, false));
+        Assert.False(Directory.Exists(Path.Combine(root, "slots")));
+        Assert.False(File.Exists(Path.Combine(root, "launcher-state.json")));
+        Assert.True(File.Exists(Path.Combine(root, "notes.txt")));
+        Assert.False(Directory.Exists(profile));
+    }
 }
