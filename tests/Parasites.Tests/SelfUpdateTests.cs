@@ -92,4 +92,15 @@ public sealed class SelfUpdateTests
         Assert.True(File.Exists(Path.Combine(root, "notes.txt")));
         Assert.False(Directory.Exists(profile));
     }
+
+    [Fact]
+    public async Task Default_store_waits_when_the_feed_is_unreachable_and_nothing_is_installed()
+    {
+        using var service = new TestService();
+        var settings = Path.Combine(service.Folder, "launcher-settings.json");
+        File.WriteAllText(settings, JsonSerializer.Serialize(new { root = Path.Combine(service.Folder, "launcher"), updateOrigin = "https://localhost:1/",
+            launcherKeys = new Dictionary<string, string> { ["stub-launcher"] = Parasites.Stubs.Publisher.PublicKey(service.Publisher.LauncherKey) } }));
+        var store = LauncherUpdateStore.CreateDefault(settings);
+        await Assert.ThrowsAsync<LauncherBootstrapWaitRequiredException>(() => store.EnsureHotSlotInitializedAsync(default));
+    }
 }
