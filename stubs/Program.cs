@@ -15,6 +15,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using Parasites.Accounts;
 using Parasites.PatchCore;
 using Parasites.PatchCore.Distribution;
 using Parasites.Stubs;
@@ -59,18 +60,16 @@ string? Bearer(HttpRequest r) => r.Headers.Authorization.ToString() is { } h && 
 string? UserOf(HttpRequest r) => Bearer(r) is { } t && access.TryGetValue(t, out var s) && s.Expires > DateTimeOffset.UtcNow ? s.User : null;
 object Issue(string who, string family)
 {
-    var now = DateTimeOffset.UtcNow; var session = new { accessToken = LoginProof(), refreshToken = LoginProof(), accessExpiresAt = now.AddMinutes(15), expiresAt = now.AddDays(30) };
+    var now = DateTimeOffset.UtcNow; var session = new { accessToken = LoginProof.Create(), refreshToken = LoginProof.Create(), accessExpiresAt = now.AddMinutes(15), expiresAt = now.AddDays(30) };
     access[session.accessToken] = (who, family, session.accessExpiresAt); refresh[session.refreshToken] = (who, family, session.expiresAt); return session;
 }
-static string LoginProof() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-static string Hash(string value) => Convert.ToBase64String(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 void Revoke(Func<(string User, string Family, DateTimeOffset Expires), bool> match)
 { foreach (var p in access.Where(p => match(p.Value))) access.TryRemove(p.Key, out _); foreach (var p in refresh.Where(p => match(p.Value))) refresh.TryRemove(p.Key, out _); }
 
 // Account service.
 app.MapPost("/v1/login/patreon", (JsonElement body) =>
 {
-    var id = LoginProof(); var expires = DateTimeOffset.UtcNow.AddMinutes(5);
+    var id = LoginProof.Create(); var expires = DateTimeOffset.UtcNow.AddMinutes(5);
     attempts[id] = (body.GetProperty("challenge").GetString()!, false, expires);
     return Results.Json(new { attemptId = id, browserUrl = origin + "oauth/patreon/start/" + id, expiresAt = expires });
 });
@@ -83,7 +82,7 @@ app.MapGet("/oauth/patreon/start/{id}", (string id) =>
 app.MapPost("/v1/login/redeem", (JsonElement body) =>
 {
     var id = body.GetProperty("attemptId").GetString()!;
-    if (!attempts.TryGetValue(id, out var a) || a.Expires < DateTimeOffset.UtcNow || Hash(body.GetProperty("verifier").GetString()!) != a.Challenge) return Error(400, "invalid_attempt");
+    if (!attempts.TryGetValue(id, out var a) || a.Expires < DateTimeOffset.UtcNow || LoginProof.Hash(body.GetProperty("verifier").GetString()!) != a.Challenge) return Error(400, "invalid_attempt");
     if (!a.Approved) return Results.Json(new { status = "pending" });
     attempts.TryRemove(id, out _); supporters.TryAdd(user, "alpha");
     return Results.Json(new { status = "complete", session = Issue(user, Guid.NewGuid().ToString("N")) });
@@ -138,7 +137,7 @@ app.MapGet("/v1/releases/{id}/delivery", (HttpRequest r, string id) => UserOf(r)
 app.MapPost("/v1/releases/{id}/grant", (HttpRequest r, string id) =>
 {
     if (UserOf(r) is null) return Error(401, "invalid_session"); if (Find(id) is not { } p) return Results.NotFound();
-    var token = LoginProof(); var expires = DateTimeOffset.UtcNow.AddMinutes(4); grants[token] = (id, expires);
+    var token = LoginProof.Create(); var expires = DateTimeOffset.UtcNow.AddMinutes(4); grants[token] = (id, expires);
     return Results.Json(new { token, releaseId = id, fingerprint = p.Info.Fingerprint, expiresAt = expires });
 });
 bool Granted(HttpRequest r, string id) => Bearer(r) is { } t && grants.TryGetValue(t, out var g) && g.Release == id && g.Expires > DateTimeOffset.UtcNow;

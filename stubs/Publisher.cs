@@ -54,8 +54,9 @@ public sealed class Publisher
         var manifest = new ReleaseManifest(1, ReleaseManifest.DocumentKind, "the-parasites", id, $"1.{sequence - 1}.0", "stable", sequence, launch, [.. files]);
         // A release published before with the same files keeps its signed manifest, so its fingerprint stays the same across restarts.
         var folderOut = Path.Combine(Repository, "releases", id); var earlier = Path.Combine(folderOut, "manifest.signed.json");
-        if (File.Exists(earlier) && JsonSerializer.Serialize(VerifiedRelease.Verify(File.ReadAllBytes(earlier), Trust(ReleaseKey, "stub-release")).Manifest, ManifestJson.Options) == JsonSerializer.Serialize(manifest, ManifestJson.Options))
-            return new PublishedRelease(Info(VerifiedRelease.Verify(File.ReadAllBytes(earlier), Trust(ReleaseKey, "stub-release"))), File.ReadAllBytes(earlier), File.ReadAllBytes(Path.Combine(folderOut, "delivery.signed.json")));
+        if (File.Exists(earlier) && VerifiedRelease.Verify(File.ReadAllBytes(earlier), Trust(ReleaseKey, "stub-release")) is var kept
+            && JsonSerializer.Serialize(kept.Manifest, ManifestJson.Options) == JsonSerializer.Serialize(manifest, ManifestJson.Options))
+            return new PublishedRelease(Info(kept), kept.Envelope, File.ReadAllBytes(Path.Combine(folderOut, "delivery.signed.json")));
         ReleaseInfo Info(VerifiedRelease release) => new(id, manifest.Version, "stable", sequence, release.Fingerprint, files.Sum(f => f.Length), publishedAt, new() { ["en-US"] = $"Version {manifest.Version}." });
         var envelope = VerifiedRelease.Sign(manifest, "stub-release", ReleaseKey); var release = VerifiedRelease.Verify(envelope, Trust(ReleaseKey, "stub-release"));
         // Blocks are stored raw in packs of at most 32 MiB.

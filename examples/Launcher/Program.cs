@@ -76,13 +76,13 @@ async Task<bool> Run(string[] words)
                 var item = (catalog.Cached ?? await catalog.RefreshAsync()).Catalog.News.Single(n => n.Id == id);
                 var post = await catalog.ReadLinkedPostAsync(item.Url!, default); Console.WriteLine($"{post.Title}\n{post.Body}"); break;
             case ["channels"]: var access = await downloads.GetChannelAccessAsync(); Console.WriteLine($"Beta: {access.Beta}, privileged: {access.Privileged}"); break;
-            case ["install" or "update", var id]: await Install(await downloads.GetReleaseAsync((await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), null); break;
-            case ["import", var id, var folder]: await Install(await downloads.GetReleaseAsync((await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id)), Path.GetFullPath(folder)); break;
+            case ["install" or "update", var id]: await Install(await Fetch(id), null); break;
+            case ["import", var id, var folder]: await Install(await Fetch(id), Path.GetFullPath(folder)); break;
             case ["repair"]: await Install(engine.InstalledRelease(), null); break;
             case ["resume"]:
-                var pending = engine.Store.Journals().Single(j => InstallationStore.IsPending(j.State)).TransactionId;
+                var pending = Pending();
                 await Finish(pending, engine.PendingRelease(pending)); break;
-            case ["cancel"]: engine.Cancel(engine.Store.Journals().Single(j => InstallationStore.IsPending(j.State)).TransactionId); Console.WriteLine("Pending installation cancelled."); break;
+            case ["cancel"]: engine.Cancel(Pending()); Console.WriteLine("Pending installation cancelled."); break;
             case ["verify"]: var check = await engine.VerifyCurrentAsync(); Console.WriteLine($"Checked {check.CheckedBytes} bytes; damaged: {string.Join(", ", check.DamagedFiles)}"); break;
             case ["installed"]: Console.WriteLine($"{engine.Store.Current?.ReleaseId ?? "nothing"} at {engine.Store.LaunchPath()}"); break;
             case ["cleanup", var retention]: Maintain(engine.CreateMaintenance().PlanCleanup(Enum.Parse<VersionRetention>(retention, true))); break;
@@ -94,6 +94,9 @@ async Task<bool> Run(string[] words)
     }
     catch (Exception ex) when (ex is not OutOfMemoryException) { Console.WriteLine($"{words[0]} failed: {ex.GetType().Name}: {ex.Message}"); return false; }
 }
+
+async Task<VerifiedRelease> Fetch(string id) => await downloads.GetReleaseAsync((await catalog.RefreshAsync()).Catalog.Releases.Single(r => r.Id == id));
+string Pending() => engine.Store.Journals().Single(j => InstallationStore.IsPending(j.State)).TransactionId;
 
 async Task Install(VerifiedRelease release, string? localFolder)
 {
