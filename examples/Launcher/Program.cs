@@ -85,8 +85,8 @@ async Task<bool> Run(string[] words)
             case ["cancel"]: engine.Cancel(Pending()); Console.WriteLine("Pending installation cancelled."); break;
             case ["verify"]: var check = await engine.VerifyCurrentAsync(); Console.WriteLine($"Checked {check.CheckedBytes} bytes; damaged: {string.Join(", ", check.DamagedFiles)}"); break;
             case ["installed"]: Console.WriteLine($"{engine.Store.Current?.ReleaseId ?? "nothing"} at {engine.Store.LaunchPath()}"); break;
-            case ["cleanup", var retention]: Maintain(engine.CreateMaintenance().PlanCleanup(Enum.Parse<VersionRetention>(retention, true))); break;
-            case ["uninstall", var saves]: Maintain(engine.CreateMaintenance().PlanUninstall(Enum.Parse<SaveRemovalPolicy>(saves, true))); break;
+            case ["cleanup", var retention]: Maintain(m => m.PlanCleanup(Enum.Parse<VersionRetention>(retention, true))); break;
+            case ["uninstall", var saves]: Maintain(m => m.PlanUninstall(Enum.Parse<SaveRemovalPolicy>(saves, true))); break;
             case ["trim-cache", var limit]: var trim = engine.TrimCache(long.Parse(limit)); Console.WriteLine($"Cache: removed {trim.RemovedBlocks} blocks, {trim.RemainingBytes} bytes remain"); break;
             default: Console.WriteLine("Commands: login, account, membership, license [accept], logout, logout-all, status, supporters, catalog, news <id>, channels, install|update <release>, import <release> <folder>, repair, resume, cancel, verify, installed, cleanup previous|currentonly|all, uninstall preserve|local|localandshared, trim-cache <bytes>, quit"); return false;
         }
@@ -116,9 +116,11 @@ async Task Finish(string id, VerifiedRelease release)
     Console.WriteLine($"{release.Manifest.ReleaseId}: {result.State}, fetched {result.FetchedBytes} bytes, reused {result.ReusedBytes} bytes");
 }
 
-void Maintain(InstallationMaintenancePlan plan)
+// A plan is run by the maintenance instance that made it.
+void Maintain(Func<InstallationMaintenance, InstallationMaintenancePlan> preview)
 {
+    var maintenance = engine.CreateMaintenance(); var plan = preview(maintenance);
     Console.WriteLine($"{plan.Kind}: {plan.Files.Count} files, {plan.BytesToRemove} bytes; keeps {string.Join(", ", plan.PreservedPaths)}");
-    var done = engine.CreateMaintenance().Execute(plan);
+    var done = maintenance.Execute(plan);
     Console.WriteLine($"Removed {done.RemovedFiles} files, {done.RemovedBytes} bytes{(done.Uninstalled ? "; uninstalled" : "")}");
 }
