@@ -16,7 +16,7 @@ public sealed class FileClientSessionStore(string profile) : IClientSessionStore
     {
         if (!File.Exists(path)) return Task.FromResult<ClientSession?>(null);
         try { return Task.FromResult(JsonSerializer.Deserialize<ClientSession>(ReleaseRepository.Read(path, 65536), JsonSerializerOptions.Web)); }
-        catch (JsonException) { return Task.FromResult<ClientSession?>(null); }
+        catch (Exception e) when (e is JsonException or InvalidDataException or IOException or UnauthorizedAccessException) { return Task.FromResult<ClientSession?>(null); }
     }
 
     public Task SaveAsync(ClientSession session, CancellationToken ct)

@@ -1,7 +1,7 @@
 /*
- * Example launcher: the program the bootstrapper starts from its slot. It reports healthy to the
- * bootstrapper, then joins the account, catalog, release and installation parts and runs typed
- * commands, from its arguments (one command) or line by line from standard input. It reads its
+ * Example launcher: the program the bootstrapper starts from its slot. It joins the account, catalog,
+ * release and installation parts, reports healthy to the bootstrapper once they are ready, and runs
+ * typed commands, from its arguments (one command) or line by line from standard input. It reads its
  * origins, keys and folders from launcher-settings.json beside it; folders are relative to the
  * local application data folder.
  */
@@ -11,10 +11,6 @@ using Parasites.PatchCore;
 using Parasites.PatchCore.Distribution;
 using Parasites.PatchCore.Installation;
 using Parasites.PatchCore.SelfUpdate;
-
-var health = Environment.GetEnvironmentVariable("PARASITES_UPDATE_HEALTH_PATH");
-if (health is not null)
-    File.WriteAllBytes(health, JsonSerializer.SerializeToUtf8Bytes(new LauncherHealthReceipt(Environment.GetEnvironmentVariable("PARASITES_UPDATE_HEALTH_TOKEN")!, Environment.ProcessId), ManifestJson.Options));
 
 using var settings = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "launcher-settings.json")));
 string Setting(string name) => settings.RootElement.GetProperty(name).GetString()!;
@@ -31,6 +27,9 @@ var downloads = new ReleaseDownloadClient(origin, http, account, releaseKeys, me
 var engine = new InstallEngine(new InstallationStore(games), releaseKeys, new ProcessGameActivity(), new VolumeDiskSpace());
 var status = new ServiceStatusClient(origin, http); var supporters = new SupportersClient(origin, http);
 await account.InitializeAsync();
+var health = Environment.GetEnvironmentVariable("PARASITES_UPDATE_HEALTH_PATH");
+if (health is not null)
+    File.WriteAllBytes(health, JsonSerializer.SerializeToUtf8Bytes(new LauncherHealthReceipt(Environment.GetEnvironmentVariable("PARASITES_UPDATE_HEALTH_TOKEN")!, Environment.ProcessId), ManifestJson.Options));
 Console.WriteLine($"Launcher in {AppContext.BaseDirectory} ready: {account.Snapshot.State}");
 
 if (args.Length > 0) return await Run(args) ? 0 : 1;

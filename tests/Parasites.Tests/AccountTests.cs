@@ -45,6 +45,20 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task Empty_oversized_or_malformed_session_file_starts_signed_out()
+    {
+        using var service = new TestService();
+        var profile = Directory.CreateDirectory(Path.Combine(service.Folder, "profile")).FullName;
+        foreach (var content in new[] { "", new string(' ', 70000), "{" })
+        {
+            File.WriteAllText(Path.Combine(profile, "account-session.dpapi"), content);
+            using var account = new AccountCoordinator(true, new LauncherAccountApi(TestService.Origin, service.Http()), new FileClientSessionStore(profile), new ApprovingBrowser(_ => { }));
+            await account.InitializeAsync();
+            Assert.Equal(AccountState.SignedOut, account.Snapshot.State);
+        }
+    }
+
+    [Fact]
     public async Task Download_call_rotates_the_session_once_and_is_refused_when_rotation_fails()
     {
         using var service = new TestService();

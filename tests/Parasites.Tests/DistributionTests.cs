@@ -30,7 +30,7 @@ public sealed class DistributionTests
         var offline = new CatalogClient(TestService.Origin, service.Http(), service.ReleaseTrust, cache);
         Assert.True(offline.Cached!.FromCache);
         Assert.Equal("The full post.", (await offline.ReadLinkedPostAsync(news.Url!, default)).Body);
-        await Assert.ThrowsAnyAsync<Exception>(() => offline.ReadLinkedPostAsync("https://elsewhere.test/news/n1", default));
+        await Assert.ThrowsAsync<InvalidDataException>(() => offline.ReadLinkedPostAsync("https://elsewhere.test/news/n1", default));
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public sealed class DistributionTests
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         service.Routes["GET /v1/catalog"] = _ => TestService.Bytes(CatalogFormat.Sign(Catalog(5), "stub-release", other));
         var client = new CatalogClient(TestService.Origin, service.Http(), service.ReleaseTrust, cache);
-        await Assert.ThrowsAnyAsync<Exception>(() => client.RefreshAsync());
+        await Assert.ThrowsAsync<CryptographicException>(() => client.RefreshAsync());
         Assert.False(File.Exists(cache));
 
         service.Routes["GET /v1/catalog"] = _ => TestService.Bytes(CatalogFormat.Sign(Catalog(5), "stub-release", service.Publisher.ReleaseKey));

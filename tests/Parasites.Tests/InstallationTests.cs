@@ -48,7 +48,23 @@ public sealed class InstallationTests
         var downloads = service.Downloads(account);
         var engine = service.Engine();
         await InstallAsync(engine, downloads, await downloads.GetReleaseAsync(second.Info));
-        await Assert.ThrowsAsync<InvalidDataException>(() => engine.BeginAsync(downloads.GetReleaseAsync(first.Info).Result, downloads));
+        var conflicting = await service.Publisher.PublishAsync(service.Game("2b", ("Game.exe", "other")), 2, DateTimeOffset.UtcNow);
+        foreach (var refused in new[] { first, conflicting })
+        {
+            service.ServeReleases(refused);
+            var error = await Assert.ThrowsAsync<InvalidDataException>(async () => await engine.BeginAsync(await downloads.GetReleaseAsync(refused.Info), downloads));
+            Assert.Equal("Unauthorized rollback or conflicting sequence.", error.Message);
+        }
+    }
+
+    [Fact]
+    public void Operation_lock_refuses_a_second_holder_until_released()
+    {
+        using var service = new TestService();
+        var store = service.Engine().Store;
+        using (store.AcquireOperationLock())
+            Assert.Throws<IOException>(() => new InstallationStore(store.Root).AcquireOperationLock());
+        store.AcquireOperationLock().Dispose();
     }
 
     [Fact]

@@ -36,12 +36,16 @@ public sealed class WindowsPathLease : IDisposable
         return new FileStream(path, FileMode.Open, FileAccess.Read, share, 64 * 1024, randomAccess ? FileOptions.RandomAccess | FileOptions.Asynchronous : FileOptions.Asynchronous);
     }
 
-    /// <summary>Opens or creates (overwrite truncates); exclusive shares nothing, synchronized writes through.</summary>
+    /// <summary>
+    /// Opens or creates (overwrite truncates); synchronized writes through. Exclusive shares nothing;
+    /// otherwise readers and deletion are shared on Windows but no second writer, so an open lock
+    /// file refuses the next holder. Elsewhere .NET enforces only FileShare.None, so both share nothing.
+    /// </summary>
     public static FileStream OpenWritable(string path, bool exclusive = true, bool synchronized = false, bool createNew = true, bool overwrite = false)
     {
         SafePaths.RejectReparsePoints(path);
         var mode = overwrite ? FileMode.Create : createNew ? FileMode.OpenOrCreate : FileMode.Open;
-        return new FileStream(path, mode, FileAccess.ReadWrite, exclusive ? FileShare.None : FileShare.ReadWrite, 64 * 1024,
+        return new FileStream(path, mode, FileAccess.ReadWrite, exclusive || !OperatingSystem.IsWindows() ? FileShare.None : FileShare.Read | FileShare.Delete, 64 * 1024,
             FileOptions.Asynchronous | (synchronized ? FileOptions.WriteThrough : 0));
     }
 
