@@ -142,11 +142,11 @@ app.MapPost("/v1/releases/{id}/grant", (HttpRequest r, string id) =>
 });
 bool Granted(HttpRequest r, string id) => Bearer(r) is { } t && grants.TryGetValue(t, out var g) && g.Release == id && g.Expires > DateTimeOffset.UtcNow;
 app.MapGet("/releases/{id}/packs/{hash}.bin", (HttpRequest r, string id, string hash) =>
-    !Granted(r, id) ? Results.StatusCode(401) : ManifestValidator.IsHash(hash) && File.Exists(Path.Combine(publisher.Repository, DeliveryFormat.PackObjectKey(hash)))
-        ? Results.File(Path.Combine(publisher.Repository, DeliveryFormat.PackObjectKey(hash)), "application/octet-stream", enableRangeProcessing: true) : Results.NotFound());
+    !Granted(r, id) ? Results.StatusCode(401) : ManifestValidator.IsHash(hash) && Path.Combine(publisher.Repository, DeliveryFormat.PackObjectKey(hash)) is var pack && File.Exists(pack)
+        ? Results.File(pack, "application/octet-stream", enableRangeProcessing: true) : Results.NotFound());
 app.MapGet("/releases/{id}/blocks/{hash}", (HttpRequest r, string id, string hash) =>
-    !Granted(r, id) ? Results.StatusCode(401) : ManifestValidator.IsHash(hash) && File.Exists(Path.Combine(publisher.Repository, "objects", hash[..2], hash + ".raw"))
-        ? Results.File(Path.Combine(publisher.Repository, "objects", hash[..2], hash + ".raw"), "application/octet-stream") : Results.NotFound());
+    !Granted(r, id) ? Results.StatusCode(401) : ManifestValidator.IsHash(hash) && publisher.Objects.PathFor(hash) is var block && File.Exists(block)
+        ? Results.File(block, "application/octet-stream") : Results.NotFound());
 
 // Launcher self-update feed.
 app.MapGet("/launcher-manifest.signed.json", () => launcher is null ? Results.NotFound() : Results.Bytes(launcher.Envelope, "application/json"));

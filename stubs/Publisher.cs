@@ -21,10 +21,11 @@ public sealed class Publisher
 {
     public ECDsa ReleaseKey { get; } public ECDsa LauncherKey { get; } public ECDsa OtherKey { get; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     public string Repository { get; }
+    public BlockStore Objects { get; }
 
     public Publisher(string data)
     {
-        Directory.CreateDirectory(data); Repository = Path.Combine(data, "repository");
+        Directory.CreateDirectory(data); Repository = Path.Combine(data, "repository"); Objects = new BlockStore(Path.Combine(Repository, "objects"));
         ReleaseKey = LoadKey(Path.Combine(data, "release-key.pk8")); LauncherKey = LoadKey(Path.Combine(data, "launcher-key.pk8"));
     }
 
@@ -40,13 +41,13 @@ public sealed class Publisher
     /// <summary>Chunks every file of the folder into blocks, packs them and signs manifest and delivery index.</summary>
     public async Task<PublishedRelease> PublishAsync(string folder, int sequence, DateTimeOffset publishedAt)
     {
-        var id = $"release-{sequence}"; var store = new BlockStore(Path.Combine(Repository, "objects"));
+        var id = $"release-{sequence}";
         var files = new List<ReleaseFile>(); var blocks = new Dictionary<string, Block>();
         foreach (var path in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
         {
             var list = new List<Block>(); await using var input = File.OpenRead(path);
             await new ContentChunker().ScanAsync(input, async (bytes, _, ct) =>
-            { var block = new Block(BlockStore.Hash(bytes.Span), bytes.Length); list.Add(block); if (blocks.TryAdd(block.Sha256, block)) await store.WriteAsync(block, bytes, ct); }, default);
+            { var block = new Block(BlockStore.Hash(bytes.Span), bytes.Length); list.Add(block); if (blocks.TryAdd(block.Sha256, block)) await Objects.WriteAsync(block, bytes, ct); }, default);
             input.Position = 0;
             files.Add(new ReleaseFile(Path.GetRelativePath(folder, path).Replace('\\', '/'), input.Length, Convert.ToHexStringLower(await SHA256.HashDataAsync(input)), [.. list]));
         }
@@ -70,7 +71,7 @@ public sealed class Publisher
         {
             if (pack.Length + block.Length > 32 * 1024 * 1024) await Flush();
             delivery.Add(new DeliveryBlock(block.Sha256, block.Length, packs.Count, pack.Length, block.Length, block.Sha256, "raw"));
-            pack.Write((await store.TryReadAsync(block, default))!);
+            pack.Write((await Objects.TryReadAsync(block, default))!);
         }
         await Flush();
         var index = DeliveryFormat.Sign(new DeliveryIndexDocument(1, DeliveryIndexDocument.DocumentKind, id, release.Fingerprint, [.. packs], [.. delivery]), "stub-release", ReleaseKey);
