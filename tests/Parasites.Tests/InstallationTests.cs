@@ -68,6 +68,25 @@ public sealed class InstallationTests
     }
 
     [Fact]
+    public async Task Records_in_the_game_folder_move_beside_it_and_migrate_with_their_version()
+    {
+        using var service = new TestService();
+        var big = new string('m', 1_500_000);
+        var release = await service.Publisher.PublishAsync(service.Game("1", ("Game.exe", "game"), ("data/big.pak", big), ("data/empty.txt", "")), 1, DateTimeOffset.UtcNow);
+        service.ServeReleases(release);
+        using var account = await service.SignedInAsync();
+        var downloads = service.Downloads(account);
+        var game = Path.Combine(service.Folder, "Games", "X");
+        var legacy = new InstallEngine(new InstallationStore(game), service.ReleaseTrust, new ProcessGameActivity(), new VolumeDiskSpace());
+        await InstallAsync(legacy, downloads, await downloads.GetReleaseAsync(release.Info));
+        var version = legacy.Store.Current!.VersionId;
+
+        var store = ManagedGameLayout.Open(game, new ProcessGameActivity(), Path.Combine(service.Folder, "metadata"));
+        Assert.Equal((game, version), (store.GameDirectory, store.Current!.VersionId));
+        Assert.Equal((big, ""), (File.ReadAllText(Path.Combine(game, "data", "big.pak")), File.ReadAllText(Path.Combine(game, "data", "empty.txt"))));
+    }
+
+    [Fact]
     public async Task Update_carries_saves_over_and_a_release_shipping_saves_is_refused()
     {
         using var service = new TestService();

@@ -194,7 +194,11 @@ public static class ManagedGameLayout
                     StateFiles.Write(Path.Combine(path, MarkerName), new Marker("the-parasites", 1, path));
                 }
 
-                WindowsPathLease.Move(path, oldRoot);
+                using (WindowsPathLease.Parent(oldRoot, true))
+                {
+                    WindowsPathLease.Move(path, oldRoot);
+                }
+
                 legacy = new InstallationStore(oldRoot, null, false);
             }
 
@@ -432,20 +436,43 @@ public static class ManagedGameLayout
             {
                 var target = SafePaths.Resolve(destination, Path.GetFileName(file));
                 var identity = WindowsPathLease.ReadFileIdentity(file);
-                // Files are read with a cap of 1024 * 1024 + 1024 = 1,049,600 bytes.
-                var bytes = StateFiles.ReadBytes(file, 1024 * 1024 + 1024);
-                if (File.Exists(target))
+                // Files are streamed, since version trees hold game files of any size, empty ones
+                // included.
+                using (var input = WindowsPathLease.OpenReadable(file, false, false))
                 {
-                    using var current = WindowsPathLease.OpenReadable(target, false, false);
-                    if (current.Length != bytes.Length || !SHA256.HashData(current).AsSpan().SequenceEqual(SHA256.HashData(bytes)))
+                    if (File.Exists(target))
                     {
-                        throw new IOException("Migration destination contains different files.");
+                        using var current = WindowsPathLease.OpenReadable(target, false, false);
+                        if (current.Length != input.Length || !SHA256.HashData(current).AsSpan().SequenceEqual(SHA256.HashData(input)))
+                        {
+                            throw new IOException("Migration destination contains different files.");
+                        }
+                    }
+                    else
+                    {
+                        // The copy is written under a temporary name beside the target and then
+                        // moved into place, so no partial file is left under the final name.
+                        var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                        try
+                        {
+                            using (var output = WindowsPathLease.OpenWritable(temporary, false, true))
+                            {
+                                input.CopyTo(output);
+                                output.Flush(true);
+                            }
+
+                            WindowsPathLease.Move(temporary, target);
+                        }
+                        finally
+                        {
+                            if (File.Exists(temporary))
+                            {
+                                WindowsPathLease.DeleteFile(temporary);
+                            }
+                        }
                     }
                 }
-                else
-                {
-                    StateFiles.WriteBytes(target, bytes);
-                }
+
                 // The source file is removed only if its identity still matches the one read
                 // before copying.
                 WindowsPathLease.DeleteFileIfUnchanged(file, identity, false);
