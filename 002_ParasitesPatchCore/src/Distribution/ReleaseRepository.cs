@@ -76,14 +76,15 @@ public sealed class ReleaseRepository
         if(file.Length is <=0 or>int.MaxValue||file.Length>limit)throw new InvalidDataException("Repository file size limit.");
         var bytes=new byte[(int)file.Length];file.ReadExactly(bytes);return bytes;
     }
-    public static void WriteAtomic(string path,byte[] bytes)
+    public static void WriteAtomic(string path,byte[] bytes)=>WriteAtomic(path,new MemoryStream(bytes,false));
+    public static void WriteAtomic(string path,Stream content)
     {
         // The parent lease stays open for the whole write and move.
         using var parent=WindowsPathLease.Parent(path,true);
         // A random temporary name beside the target keeps the move within one folder.
         var temporary=path+"."+Guid.NewGuid().ToString("N")+".tmp";
         try{using(var file=WindowsPathLease.OpenWritable(temporary,false,true))
-                {file.Write(bytes);file.Flush(true);}
+                {content.CopyTo(file);file.Flush(true);}
             WindowsPathLease.Move(temporary,path,true);}
         finally{if(File.Exists(temporary))WindowsPathLease.DeleteFile(temporary);}
     }

@@ -450,26 +450,7 @@ public static class ManagedGameLayout
                     }
                     else
                     {
-                        // The copy is written under a temporary name beside the target and then
-                        // moved into place, so no partial file is left under the final name.
-                        var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
-                        try
-                        {
-                            using (var output = WindowsPathLease.OpenWritable(temporary, false, true))
-                            {
-                                input.CopyTo(output);
-                                output.Flush(true);
-                            }
-
-                            WindowsPathLease.Move(temporary, target);
-                        }
-                        finally
-                        {
-                            if (File.Exists(temporary))
-                            {
-                                WindowsPathLease.DeleteFile(temporary);
-                            }
-                        }
+                        StateFiles.WriteBytes(target, input);
                     }
                 }
 

@@ -1,6 +1,7 @@
 /*
  * Small JSON and byte records of an installation, read under a size limit and written atomically
- * beside their final name, creating the parent folder when needed.
+ * beside their final name, creating the parent folder when needed; a stream is written the same
+ * way, whatever its size.
  */
 using System.Text.Json;
 using Parasites.PatchCore.Distribution;
@@ -17,4 +18,5 @@ public static class StateFiles
     public static void Write<T>(string path, T value) => WriteBytes(path, JsonSerializer.SerializeToUtf8Bytes(value, ManifestJson.Options));
     public static byte[] ReadBytes(string path, int limit = VerifiedRelease.MaxEnvelope) => ReleaseRepository.Read(path, limit);
     public static void WriteBytes(string path, byte[] bytes) => ReleaseRepository.WriteAtomic(path, bytes);
+    public static void WriteBytes(string path, Stream content) => ReleaseRepository.WriteAtomic(path, content);
 }
