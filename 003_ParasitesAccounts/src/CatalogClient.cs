@@ -29,7 +29,7 @@ public sealed class CatalogClient
         {
             try
             {
-                previousBytes = ReleaseRepository.Read(cachePath, 2097152);
+                previousBytes = ReleaseRepository.Read(cachePath, CatalogFormat.MaxEnvelope);
                 previous = CatalogFormat.Verify(previousBytes, this.trust);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or
@@ -53,7 +53,7 @@ public sealed class CatalogClient
             if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentEncoding.Count != 0 ||
                 response.RequestMessage?.RequestUri != endpoint)
                 throw new HttpRequestException("Catalog unavailable.");
-            const long limit = 2097152; if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("Catalog size limit.");
+            const long limit = CatalogFormat.MaxEnvelope; if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("Catalog size limit.");
             await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
             using var output = new MemoryStream();
             var buffer = new byte[64 * 1024]; int n;

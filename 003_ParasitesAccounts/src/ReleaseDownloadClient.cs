@@ -54,7 +54,7 @@ public sealed class ReleaseDownloadClient : IInstallAuthorization
  {
    PreparationDiagnostic.Step(PreparationStep.TransportStarted);
    ValidateId(id);
-   var bytes = await account.AuthorizedAsync((t, c) => Send(HttpMethod.Get, $"v1/releases/{id}/manifest", t, 24 * 1024 * 1024, c, compressedMetadata:true), ct);
+   var bytes = await account.AuthorizedAsync((t, c) => Send(HttpMethod.Get, $"v1/releases/{id}/manifest", t, VerifiedRelease.MaxEnvelope, c, compressedMetadata:true), ct);
    PreparationDiagnostic.Step(PreparationStep.IdentityVerificationStarted);
    var release = VerifiedRelease.Verify(bytes, trust);
    if(release.Manifest.ReleaseId != id) throw new InvalidDataException("Unexpected release.");
@@ -103,10 +103,10 @@ public sealed class ReleaseDownloadClient : IInstallAuthorization
     deliveryRecency.Remove(scope.Fingerprint); deliveryRecency.AddLast(scope.Fingerprint); PruneMetadataCache(scope.Fingerprint); return memory;
    }
    var path=metadataCacheDirectory is null?null:SafePaths.Resolve(metadataCacheDirectory,scope.Fingerprint+".delivery.signed.json");
-   if(path is not null) try { memory = VerifiedDeliveryIndex.Verify(ReleaseRepository.Read(path, 64 * 1024 * 1024), release, trust); } catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException or FormatException or ArgumentException) { memory = null; }
+   if(path is not null) try { memory = VerifiedDeliveryIndex.Verify(ReleaseRepository.Read(path, DeliveryFormat.MaxEnvelope), release, trust); } catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException or CryptographicException or JsonException or FormatException or ArgumentException) { memory = null; }
    if(memory is null)
    {
-    var body=await account.AuthorizedAsync((t,c)=>Send(HttpMethod.Get,$"v1/releases/{scope.Id}/delivery",t,64 * 1024 * 1024,c,allowMissing:true,compressedMetadata:true),ct).ConfigureAwait(false);
+    var body=await account.AuthorizedAsync((t,c)=>Send(HttpMethod.Get,$"v1/releases/{scope.Id}/delivery",t,DeliveryFormat.MaxEnvelope,c,allowMissing:true,compressedMetadata:true),ct).ConfigureAwait(false);
     if(body.Length==0) return null;
     memory=VerifiedDeliveryIndex.Verify(body,release,trust);
     if(path is not null) try{ReleaseRepository.WriteAtomic(path,memory.Envelope);}catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException){}
@@ -136,7 +136,7 @@ public sealed class ReleaseDownloadClient : IInstallAuthorization
    foreach(var file in files)
    {
     var length=file.Length;
-    if(length is > 0 and <= 64 * 1024 * 1024&&retained<2) { retained++; continue; }
+    if(length is > 0 and <= DeliveryFormat.MaxEnvelope&&retained<2) { retained++; continue; }
     WindowsPathLease.DeleteFile(file.FullName);
    }
   }catch(Exception ex) when(ex is IOException or InvalidDataException or UnauthorizedAccessException){}

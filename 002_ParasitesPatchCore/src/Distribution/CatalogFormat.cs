@@ -42,7 +42,7 @@ public static class CatalogFormat
     public static string Localize(IReadOnlyDictionary<string,string> values,string language)=>values.GetValueOrDefault(language)??values.GetValueOrDefault("en-US")??values.Values.FirstOrDefault()??"";
     public static void Validate(ReleaseCatalog catalog)
     {
-        if(catalog.Schema is not(1 or 2) || catalog.Kind!="parasites-release-catalog-v1" || catalog.Product!="the-parasites" ||
+        if(catalog.Schema is not(1 or 2) || catalog.Kind!=ReleaseCatalog.DocumentKind || catalog.Product!="the-parasites" ||
             catalog.Revision<1 || catalog.GeneratedAt==default || catalog.ExpiresAt<=catalog.GeneratedAt || (catalog.Schema==1 && catalog.ExpiresAt>catalog.GeneratedAt.AddDays(30)) ||
             (catalog.Schema>1 && catalog.ExpiresAt!=UnlimitedExpiry) || catalog.Releases is null || catalog.Releases.Length>256 || catalog.News is null || catalog.News.Length>50)throw new InvalidDataException("Invalid release catalog.");
         // IDs are compared case-insensitively, so "Beta1" and "beta1" count as duplicates.

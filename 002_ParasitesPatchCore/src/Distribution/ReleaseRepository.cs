@@ -30,7 +30,7 @@ public sealed class ReleaseRepository
     {
         if(!ManifestValidator.IsReleaseId(info.Id))throw new InvalidDataException("Invalid release ID.");
         // Manifests are capped at 24 MiB.
-        var verified=VerifiedRelease.Verify(Read(SafePaths.Resolve(Root,"releases/"+info.Id+"/manifest.signed.json"),24*1024*1024),Trust);var manifest=verified.Manifest;
+        var verified=VerifiedRelease.Verify(Read(SafePaths.Resolve(Root,"releases/"+info.Id+"/manifest.signed.json"),VerifiedRelease.MaxEnvelope),Trust);var manifest=verified.Manifest;
         // The catalog entry must agree with the manifest's fingerprint, ID, channel, sequence and
         // total file length, so an entry cannot point at a different manifest.
         if(verified.Fingerprint!=info.Fingerprint||manifest.ReleaseId!=info.Id||manifest.Channel!=info.Channel||manifest.Sequence!=info.Sequence||manifest.Files.Sum(f=>f.Length)!=info.FullBytes)throw new InvalidDataException("Catalog/manifest mismatch.");
@@ -42,7 +42,7 @@ public sealed class ReleaseRepository
         var path=SafePaths.Resolve(Root,"releases/"+id+"/delivery.signed.json");
         // A missing file or folder means the release has no delivery index and returns null.
         // Verification and other I/O errors propagate.
-        try{return VerifiedDeliveryIndex.Verify(Read(path,64*1024*1024),release,Trust);}
+        try{return VerifiedDeliveryIndex.Verify(Read(path,DeliveryFormat.MaxEnvelope),release,Trust);}
         catch(FileNotFoundException){return null;}catch(DirectoryNotFoundException){return null;}
     }
     public async ValueTask<byte[]> BlockAsync(Block block,CancellationToken ct)
@@ -57,7 +57,7 @@ public sealed class ReleaseRepository
         // The bound check is written as offset > packLength - length to avoid overflow. For
         // example, with packLength 100 and length 40, the largest allowed offset is 60. Packs are
         // capped at 64 MiB and reads at 8 MiB.
-        if(!ManifestValidator.IsHash(hash)||packLength is<=0 or >64L*1024*1024||offset<0||length is<=0 or>8*1024*1024||offset>packLength-length)throw new InvalidDataException("Invalid delivery pack range.");
+        if(!ManifestValidator.IsHash(hash)||packLength is<=0 or >DeliveryFormat.MaxPackBytes||offset<0||length is<=0 or>8*1024*1024||offset>packLength-length)throw new InvalidDataException("Invalid delivery pack range.");
         var path=SafePaths.Resolve(Root,DeliveryFormat.PackObjectKey(hash));
         await using var file=WindowsPathLease.OpenReadable(path,randomAccess:true,delete:false);
         // The pack on disk must have exactly the length the caller expects.

@@ -395,7 +395,7 @@ public sealed class InstallEngine(
         SafePaths.RejectReparsePoints(path);
         if (!File.Exists(path)) return (0, 0);
         await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, true);
-        var buffer = new byte[1024 * 1024]; int count = 0; long length = 0;
+        var buffer = new byte[ManifestValidator.MaxBlockBytes]; int count = 0; long length = 0;
         foreach (var block in file.Blocks) {
             if (input.Length - input.Position < block.Length) break;
             await input.ReadExactlyAsync(buffer.AsMemory(0, block.Length), ct);

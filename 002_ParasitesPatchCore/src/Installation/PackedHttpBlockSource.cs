@@ -271,7 +271,7 @@ public sealed class PackedHttpBlockSource : IPlannedBlockSource
     /// </summary>
     private DeliveryBlock RequireBlock(Block block)
     {
-        if (!ManifestValidator.IsHash(block.Sha256) || block.Length is <= 0 or > 1024 * 1024
+        if (!ManifestValidator.IsHash(block.Sha256) || block.Length is <= 0 or > ManifestValidator.MaxBlockBytes
             || !_delivery.Blocks.TryGetValue(block.Sha256, out var item)
             || item.Length != block.Length)
             throw new InvalidDataException("Requested block is outside the verified delivery index.");

@@ -39,7 +39,7 @@ public sealed class LauncherOwnedCleanup
         // true means a verified manifest named the files.
         string manifestPath=SafePaths.Resolve(folder,"launcher-manifest.signed.json"); if(!File.Exists(manifestPath)){foreach(string path in new[]{"THE_PARASITES_Launcher.exe","THE_PARASITES_Launcher.dll","THE_PARASITES_Launcher.deps.json","THE_PARASITES_Launcher.runtimeconfig.json","Parasites.Accounts.dll","Parasites.Domain.dll","Parasites.PatchCore.dll","FastCdc.Net.dll"})AddFile(folder,"app/"+path);return false;}
         // A manifest over 3 MiB is refused before any of it is read.
-        using var file=WindowsPathLease.OpenReadable(manifestPath,false,true); if(file.Length>3*1024*1024)throw new InvalidDataException("Unexpected launcher manifest size.");
+        using var file=WindowsPathLease.OpenReadable(manifestPath,false,true); if(file.Length>LauncherUpdateFormat.MaxEnvelope)throw new InvalidDataException("Unexpected launcher manifest size.");
         byte[] envelope=new byte[checked((int)file.Length)]; file.ReadExactly(envelope);
         // Verification against the trust keys comes before any listed file is added, and the
         // manifest itself is added last.

@@ -33,8 +33,8 @@ public sealed class LauncherUpdateClient
         using var deadline=CancellationTokenSource.CreateLinkedTokenSource(ct);deadline.CancelAfter(TimeSpan.FromSeconds(10));
         using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(origin,"launcher-manifest.signed.json"));request.Headers.CacheControl=new CacheControlHeaderValue{NoCache=true};
         using var response=await http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,deadline.Token).ConfigureAwait(false);
-        RequireResponse(response,3*1024*1024);await using Stream stream=await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);using MemoryStream buffer=new();
-        await CopyBounded(stream,buffer,3*1024*1024,null,deadline.Token).ConfigureAwait(false); byte[] envelope=buffer.ToArray();
+        RequireResponse(response,LauncherUpdateFormat.MaxEnvelope);await using Stream stream=await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);using MemoryStream buffer=new();
+        await CopyBounded(stream,buffer,LauncherUpdateFormat.MaxEnvelope,null,deadline.Token).ConfigureAwait(false); byte[] envelope=buffer.ToArray();
         return(LauncherUpdateFormat.Verify(envelope,trust),envelope);
     }
     public async Task<string> DownloadAsync(byte[] envelope,string cacheRoot,IProgress<double>? progress,CancellationToken ct)
