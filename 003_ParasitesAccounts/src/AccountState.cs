@@ -4,12 +4,6 @@
  */
 namespace Parasites.Accounts;
 
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 public enum AccountState
 {
     NotConfigured,

@@ -29,7 +29,7 @@ public sealed class LauncherAccountApi : ILauncherAccountApi
             AllowAutoRedirect = false, UseCookies = false, ConnectTimeout = TimeSpan.FromSeconds(8),
             MaxResponseHeadersLength = 16, PooledConnectionLifetime = TimeSpan.FromMinutes(5)
         };
-        return new((wrap?.Invoke(inner) ?? inner)) { Timeout = TimeSpan.FromSeconds(20) };
+        return new(wrap?.Invoke(inner) ?? inner) { Timeout = TimeSpan.FromSeconds(20) };
     }
     /// <inheritdoc />
     public async Task<LoginAttemptInfo> BeginAsync(string challenge, CancellationToken ct)
@@ -139,7 +139,7 @@ public sealed class LauncherAccountApi : ILauncherAccountApi
         CancellationToken ct, bool noContent = false, string? refreshAttempt = null,
         int maxBytes = 16 * 1024)
     {
-        if (retryDelay > TimeSpan.Zero && time!.GetElapsedTime(retryStarted) < retryDelay)
+        if (retryDelay > TimeSpan.Zero && time.GetElapsedTime(retryStarted) < retryDelay)
         { throw new AccountException("rate_limited"); }
         using CancellationTokenSource attemptCancellation = CancellationTokenSource.CreateLinkedTokenSource(ct);
         attemptCancellation.CancelAfter(TimeSpan.FromSeconds(20));
@@ -154,11 +154,11 @@ public sealed class LauncherAccountApi : ILauncherAccountApi
             using HttpResponseMessage response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, attemptCancellation.Token).ConfigureAwait(false);
             if (response.RequestMessage?.RequestUri != request.RequestUri)
             { throw new AccountException("invalid_response"); }
-            time!.Observe(response.Headers);
+            time.Observe(response.Headers);
             if (response.StatusCode == HttpStatusCode.TooManyRequests)
             {
                 TimeSpan wait = response.Headers.RetryAfter?.Delta ?? (response.Headers.RetryAfter?.Date is { } date ? date - time.GetUtcNow() : TimeSpan.FromSeconds(30));
-                retryStarted = time!.GetTimestamp(); retryDelay = TimeSpan.FromSeconds(Math.Clamp(wait.TotalSeconds, 5, 120));
+                retryStarted = time.GetTimestamp(); retryDelay = TimeSpan.FromSeconds(Math.Clamp(wait.TotalSeconds, 5, 120));
                 throw new AccountException("rate_limited");
             }
             if (response.StatusCode == HttpStatusCode.Unauthorized) { throw new AccountException("invalid_session"); }

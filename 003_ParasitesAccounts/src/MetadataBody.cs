@@ -31,16 +31,16 @@ internal static class MetadataBody
                          .ReadAsStreamAsync(ct).ConfigureAwait(false))
         using (var encoded = new MemoryStream())
         {
-            var header = new byte[64 * 1024];
+            var buffer = new byte[64 * 1024];
             int read;
             while ((read = await stream.ReadAsync(
-                        header.AsMemory(), ct).ConfigureAwait(false)) != 0)
+                        buffer.AsMemory(), ct).ConfigureAwait(false)) != 0)
             {
                 PreparationDiagnostic.Bytes(encoded.Length + read, 0);
                 if (encoded.Length + read > limit)
                     throw new InvalidDataException(
                         "Encoded metadata size limit.");
-                encoded.Write(header, 0, read);
+                encoded.Write(buffer, 0, read);
             }
             if (encoded.Length == 0)
                 throw new InvalidDataException("Empty metadata.");
@@ -64,7 +64,7 @@ internal static class MetadataBody
                 {
                     ct.ThrowIfCancellationRequested();
                     var status = decoder.Decompress(
-                        source.Span[offset..], header, out var consumed,
+                        source.Span[offset..], buffer, out var consumed,
                         out var written);
                     offset += consumed;
                     PreparationDiagnostic.Bytes(encoded.Length,
@@ -72,7 +72,7 @@ internal static class MetadataBody
                     if (decoded.Length + written > limit)
                         throw new InvalidDataException(
                             "Decoded metadata size limit.");
-                    decoded.Write(header, 0, written);
+                    decoded.Write(buffer, 0, written);
                     if (status == OperationStatus.Done)
                     {
                         if (offset != source.Length || decoded.Length == 0)

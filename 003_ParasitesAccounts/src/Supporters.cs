@@ -91,9 +91,9 @@ public sealed class SupportersClient
                 v.Name.Length > 80 ||
                 v.Name.Any(c =>
                     char.IsControl(c) ||
-                    c is >= (char)0x202A and <= (char)0x202E or
-                        (char)0x2066 or (char)0x2067 or
-                        (char)0x2068 or (char)0x2069)) ||
+                    c is >= '\u202A' and <= '\u202E' or
+                        '\u2066' or '\u2067' or
+                        '\u2068' or '\u2069')) ||
             (snapshot.UpdatedAt is { } at &&
              at > DateTimeOffset.UtcNow.AddMinutes(5)) ||
             (snapshot.Entries.Length != 0 && snapshot.UpdatedAt is null))

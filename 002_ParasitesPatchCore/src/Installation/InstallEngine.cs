@@ -210,7 +210,7 @@ public sealed class InstallEngine(
             }
             // The volume check compares path roots case-insensitively, so the work and cache roots
             // are treated as separate volumes only when their roots differ.
-            var space = new InstallSpacePlan(source.IsNetwork ? (source as IPlannedBlockSource)?.PlannedNetworkBytes : 0, workProgressBytes,
+            var space = new InstallSpacePlan(source.IsNetwork ? planned?.PlannedNetworkBytes : 0, workProgressBytes,
                 missingBytes, options.DiskReserveBytes, SaveDataMigration.EstimateCopyBytes(SaveDataMigration.SourceRoot(Store, journal, _trustedKeys), ct), _disk.AvailableBytes(Store.WorkRoot), manifest.Files.Sum(f => f.Length),
                 !Path.GetPathRoot(Store.WorkRoot).Equals(Path.GetPathRoot(Store.CacheRoot), StringComparison.OrdinalIgnoreCase), _disk.AvailableBytes(Store.CacheRoot), Path.GetPathRoot(Store.CacheRoot));
             var required = space.RequiredFreeBytes;
