@@ -84,13 +84,13 @@ public sealed class InstallationMaintenance
      using var _=WindowsPathLease.Directory(_store.Root);_store.ValidateWorkingDirectories();
      // The marker file is read with a 32 KiB limit, and only product "the-parasites" with schema 1
      // or 2 is accepted.
-     var marker=StateFiles.Read<ManagedGameLayout.Marker>(SafePaths.Resolve(_store.Root,".parasites-install.json"),32768);
+     var marker=StateFiles.Read<ManagedGameLayout.Marker>(SafePaths.Resolve(_store.Root,ManagedGameLayout.MarkerName),32768);
      if(marker.Product!="the-parasites"||(marker.Schema is not 1 and not 2))throw new InvalidDataException("Unmanaged installation root.");
      // All path sets ignore case to match Windows paths. visitedEntries is shared by every Walk,
      // so the 500,000 limit covers the whole plan.
      var candidates=new Dictionary<string,InstallationMaintenancePlan.Candidate>(StringComparer.OrdinalIgnoreCase);var directories=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var preserved=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var saveDirs=new HashSet<string>(StringComparer.OrdinalIgnoreCase);int visitedEntries=0;
      // Any root entry not in this set is preserved and never touched.
-     var journals=ReadJournals(preserved);HashSet<string> rootEntries=new(StringComparer.OrdinalIgnoreCase){".parasites-install.json",".retained-saves.json","current.json","game-location.json","activation.json","working-directories.json","operation.lock","activation.lock","versions","transactions","releases","cache"};
+     var journals=ReadJournals(preserved);HashSet<string> rootEntries=new(StringComparer.OrdinalIgnoreCase){ManagedGameLayout.MarkerName,".retained-saves.json","current.json","game-location.json","activation.json","working-directories.json","operation.lock","activation.lock","versions","transactions","releases","cache"};
      foreach(string entry in Directory.EnumerateFileSystemEntries(_store.Root))if(!rootEntries.Contains(Path.GetFileName(entry)))preserved.Add(entry);
      var active=_store.Current;
      var keepVersions=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -104,14 +104,14 @@ public sealed class InstallationMaintenance
      // A and removes C. CurrentOnly keeps only B, and All keeps all three. Versions referenced by
      // pending journals, and their previous versions, always survive cleanup.
      if(kind==MaintenanceKind.Cleanup)
-     {if(active is not null){keepVersions.Add(active.VersionId);var current=journals.FirstOrDefault(j=>j.TransactionId==active.VersionId)?.PreviousVersion;if(current!=null&&retention!=VersionRetention.CurrentOnly)keepVersions.Add(current);}
+     {if(active is not null){keepVersions.Add(active.VersionId);var previous=journals.FirstOrDefault(j=>j.TransactionId==active.VersionId)?.PreviousVersion;if(previous!=null&&retention!=VersionRetention.CurrentOnly)keepVersions.Add(previous);}
       if(retention==VersionRetention.All)foreach(var j in journals.Where(j=>j.State==InstallState.Completed))keepVersions.Add(j.TransactionId);
       foreach(var j in journals.Where(j=>InstallationStore.IsPending(j.State))){keepVersions.Add(j.TransactionId);if(j.PreviousVersion!=null)keepVersions.Add(j.PreviousVersion);}}
      // The active version's signed release (read with a 24 MiB limit) must agree with the stored
      // fingerprint, sequence, release id and launch file, and a journal must record the same
      // fingerprint.
      if(active is not null)
-     {var releaseBytes=StateFiles.ReadBytes(_store.ReleasePath(active.Fingerprint),24_576*1024);var verified=VerifiedRelease.Verify(releaseBytes,_trust);var manifest=verified.Manifest;if(verified.Fingerprint!=active.Fingerprint||manifest.Sequence!=active.Sequence||manifest.ReleaseId!=active.ReleaseId||manifest.LaunchFile!=active.LaunchFile)throw new InvalidDataException("Active release metadata does not match its signed manifest.");if(!journals.Any(j=>j.TransactionId==active.VersionId&&j.Fingerprint==active.Fingerprint))throw new InvalidDataException("The active version has no matching installer journal.");}
+     {var releaseBytes=StateFiles.ReadBytes(_store.ReleasePath(active.Fingerprint),VerifiedRelease.MaxEnvelope);var verified=VerifiedRelease.Verify(releaseBytes,_trust);var manifest=verified.Manifest;if(verified.Fingerprint!=active.Fingerprint||manifest.Sequence!=active.Sequence||manifest.ReleaseId!=active.ReleaseId||manifest.LaunchFile!=active.LaunchFile)throw new InvalidDataException("Active release metadata does not match its signed manifest.");if(!journals.Any(j=>j.TransactionId==active.VersionId&&j.Fingerprint==active.Fingerprint))throw new InvalidDataException("The active version has no matching installer journal.");}
      // Each version not kept has its manifest verified first. Unexpected entries in its
      // transaction folder are preserved. Staged files and partials are considered only for
      // cancelled journals or an uninstall.
@@ -137,7 +137,7 @@ public sealed class InstallationMaintenance
      string retentionSnapshot=RetainedSaveState.Snapshot(_store);
      // The fingerprint covers the active record, the ordered journals and the retained save
      // snapshot. File lists are compared separately in Execute.
-     string fingerprint=BlockStore.Hash(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{active,journals,retained=retentionSnapshot}))).ToString();
+     string fingerprint=BlockStore.Hash(System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{active,journals,retained=retentionSnapshot})));
      return new InstallationMaintenancePlan(this,_store.Root,kind,saves,candidates.Values,directories,preserved,keepVersions,saveDirs,fingerprint,retention,targetVersionId);
      // TryAdd keeps the first identity recorded when the same path is tracked twice.
      void TrackFile(string path){var id=WindowsPathLease.ReadFileIdentity(path);candidates.TryAdd(path,new InstallationMaintenancePlan.Candidate(path,id));}
@@ -167,13 +167,13 @@ public sealed class InstallationMaintenance
         // descending or handling a file.
         foreach(string entry in Directory.EnumerateFileSystemEntries(directory).Order(StringComparer.OrdinalIgnoreCase)){if(++visitedEntries>500_000)throw new InvalidDataException("Maintenance entry limit.");SafePaths.RejectReparsePoints(entry);if(Directory.Exists(entry))Walk(entry,onFile,depth+1);else onFile(entry);}}}
     // Verify a reusable seed immediately before planning; corrupt cache material remains preserved.
-    private static bool CacheContentMatches(string path,string hash){using var stream=WindowsPathLease.OpenReadable(path);long length=stream.Length;return length>0&&length<=1_048_576&&Convert.ToHexStringLower(SHA256.HashData(stream))==hash;}
+    private static bool CacheContentMatches(string path,string hash){using var stream=WindowsPathLease.OpenReadable(path);long length=stream.Length;return length>0&&length<=ManifestValidator.MaxBlockBytes&&Convert.ToHexStringLower(SHA256.HashData(stream))==hash;}
     /// <summary>
     /// The transaction's signed manifest (24 MiB limit) must verify against the trusted keys and
     /// carry the fingerprint its journal records.
     /// </summary>
     private VerifiedRelease LoadRelease(InstallJournal journal)
-    {var verified=VerifiedRelease.Verify(StateFiles.ReadBytes(_store.TransactionFile(journal.TransactionId,"manifest.signed.json"),24_576*1024),_trust);if(verified.Fingerprint!=journal.Fingerprint)throw new InvalidDataException("Journal/release mismatch.");return verified;}
+    {var verified=VerifiedRelease.Verify(StateFiles.ReadBytes(_store.TransactionFile(journal.TransactionId,"manifest.signed.json"),VerifiedRelease.MaxEnvelope),_trust);if(verified.Fingerprint!=journal.Fingerprint)throw new InvalidDataException("Journal/release mismatch.");return verified;}
     /// <summary>
     /// Folders that are not directories, not N-format GUIDs or lack journal.json are preserved
     /// instead of read. More than 10,000 entries or 1,000 journals abort. Sorting by id keeps the

@@ -26,11 +26,11 @@ public sealed class InstallationStore
         // The lease on the root is held until the constructor returns, covering the marker read or
         // write below.
         using var rootLease = WindowsPathLease.Directory(Root, true);
-        string marker = SafePaths.Resolve(Root, ".parasites-install.json");
+        string marker = SafePaths.Resolve(Root, ManagedGameLayout.MarkerName);
         if (File.Exists(marker))
         {
-            var tool = StateFiles.Read<ManagedGameLayout.Marker>(marker);
-            if (tool.Product != "the-parasites" || tool.Schema is not (1 or 2)) throw new InvalidDataException("Wrong installation root.");
+            var existing = StateFiles.Read<ManagedGameLayout.Marker>(marker);
+            if (existing.Product != "the-parasites" || existing.Schema is not (1 or 2)) throw new InvalidDataException("Wrong installation root.");
         }
         else
         {
@@ -180,7 +180,7 @@ public sealed class InstallationStore
                         using FileStream input = WindowsPathLease.OpenReadable(file, false, true);
                         // Empty files and files over 1048576 bytes (1 MiB) are skipped, which also
                         // bounds the buffer allocated below.
-                        if (input.Length is <= 0 or > 1048576) continue;
+                        if (input.Length is <= 0 or > ManifestValidator.MaxBlockBytes) continue;
                         var bytes = new byte[input.Length];
                         await input.ReadExactlyAsync(bytes, ct);
                         // A block whose content no longer hashes to its name is left behind rather
@@ -229,7 +229,7 @@ public sealed class InstallationStore
         if (!Guid.TryParseExact(active.VersionId, "N", out _) || !ManifestValidator.IsHash(active.Fingerprint))
             throw new InvalidDataException("Invalid active version.");
         if (active.LaunchFile is null) return null;
-        var marker = StateFiles.Read<ManagedGameLayout.Marker>(SafePaths.Resolve(root, ".parasites-install.json"));
+        var marker = StateFiles.Read<ManagedGameLayout.Marker>(SafePaths.Resolve(root, ManagedGameLayout.MarkerName));
         if (marker.Product != "the-parasites" || marker.Schema is not (1 or 2)) throw new InvalidDataException("Wrong installation root.");
         // Schema 2 looks in the recorded game directory; schema 1 looks in versions/<id> under the
         // root. Placement records are not consulted here.

@@ -38,7 +38,7 @@ internal static class RetainedSaveState
         string release = store.ReleasePath(marker.Fingerprint);
         // The release file is read under a size cap and verified against trustedKeys, and a
         // verified fingerprint that differs from the marker throws.
-        if (VerifiedRelease.Verify(StateFiles.ReadBytes(release, 25165824), trustedKeys)
+        if (VerifiedRelease.Verify(StateFiles.ReadBytes(release, VerifiedRelease.MaxEnvelope), trustedKeys)
                 .Fingerprint != marker.Fingerprint)
             throw new InvalidDataException("Retained save manifest mismatch.");
         // A missing version directory leaves no source to reuse.
