@@ -57,14 +57,14 @@ public sealed partial class LauncherUpdateStore
  /// would let through.
  /// </summary>
  public async Task<LauncherSlot?> StageBundledAsync(CancellationToken ct=default)
- {var envelope=ReadBounded(PathFor("launcher-manifest.signed.json"),3145728);var manifest=LauncherUpdateFormat.Verify(envelope,trust);if(manifest.Sequence<=HighestSequence)return null;return await StageCoreAsync(Root,true,ct);}
+ {var envelope=ReadBounded(PathFor("launcher-manifest.signed.json"),LauncherUpdateFormat.MaxEnvelope);var manifest=LauncherUpdateFormat.Verify(envelope,trust);if(manifest.Sequence<=HighestSequence)return null;return await StageCoreAsync(Root,true,ct);}
 
  /// <summary>
  /// Recovery runs first, so a stale pending activation is rolled back before the sequence check.
  /// The fingerprint passed to RequireAllowedAttempt is the hash of the signed envelope bytes.
  /// </summary>
  private async Task<LauncherSlot> StageCoreAsync(string signedPackage,bool bundled,CancellationToken ct)
- {using(AcquireLock()){RecoverInterruptedCore();using var package=WindowsPathLease.Directory(signedPackage,false);var envelope=ReadBounded(SafePaths.Resolve(signedPackage,"launcher-manifest.signed.json"),3145728);var manifest=LauncherUpdateFormat.Verify(envelope,trust);RequireAllowedAttempt(ReadState(),manifest.Sequence,BlockStore.Hash(envelope));
+ {using(AcquireLock()){RecoverInterruptedCore();using var package=WindowsPathLease.Directory(signedPackage,false);var envelope=ReadBounded(SafePaths.Resolve(signedPackage,"launcher-manifest.signed.json"),LauncherUpdateFormat.MaxEnvelope);var manifest=LauncherUpdateFormat.Verify(envelope,trust);RequireAllowedAttempt(ReadState(),manifest.Sequence,BlockStore.Hash(envelope));
    // The root of a bundled update also holds state, marker and slot folders, so instead of an
    // exact file set it may hold only app/ paths and no runtime directory.
    if(!bundled)RequireExactFileSet(signedPackage,manifest);
@@ -154,7 +154,7 @@ public sealed partial class LauncherUpdateStore
  /// <summary>
  /// Rebuilds a slot record from the manifest on disk; the files themselves are not checked here.
  /// </summary>
- private LauncherSlot ReadSlot(string id){var envelope=ReadBounded(SafePaths.Resolve(SlotDirectory(id),"launcher-manifest.signed.json"),3145728);var manifest=LauncherUpdateFormat.Verify(envelope,trust);return new(id,BlockStore.Hash(envelope),manifest.Version,manifest.Sequence);}
+ private LauncherSlot ReadSlot(string id){var envelope=ReadBounded(SafePaths.Resolve(SlotDirectory(id),"launcher-manifest.signed.json"),LauncherUpdateFormat.MaxEnvelope);var manifest=LauncherUpdateFormat.Verify(envelope,trust);return new(id,BlockStore.Hash(envelope),manifest.Version,manifest.Sequence);}
  /// <summary>
  /// The returned VerifiedSlot keeps the slot folder, each parent folder and every file open until
  /// disposed, so callers hold it across process start.
@@ -166,7 +166,7 @@ public sealed partial class LauncherUpdateStore
   {result.Leases.Add(WindowsPathLease.Directory(directory,false));
    // Comparing the envelope hash with the recorded fingerprint catches a replaced manifest, even
    // one that is validly signed.
-   var envelope=ReadBounded(SafePaths.Resolve(directory,"launcher-manifest.signed.json"),3145728);if(BlockStore.Hash(envelope)!=slot.Fingerprint)throw new CryptographicException("Launcher slot manifest changed.");
+   var envelope=ReadBounded(SafePaths.Resolve(directory,"launcher-manifest.signed.json"),LauncherUpdateFormat.MaxEnvelope);if(BlockStore.Hash(envelope)!=slot.Fingerprint)throw new CryptographicException("Launcher slot manifest changed.");
    var manifest=LauncherUpdateFormat.Verify(envelope,trust);if(manifest.Sequence!=slot.Sequence || manifest.Version!=slot.Version)throw new InvalidDataException("Launcher slot metadata mismatch.");RequireExactFileSet(directory,manifest);result.Manifest=manifest;var leasedParents=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    // One parent lease is taken per distinct folder (case-insensitive). If the length does not
    // match, the hash is never computed.
